@@ -13,6 +13,8 @@ using Microsoft.Office.Server.UserProfiles;
 using Microsoft.Win32;
 using System.Data;
 using SharePointAdmin;
+using config;
+using util;
 
 namespace SPTool
 {
@@ -941,6 +943,11 @@ namespace SPTool
                         SSP.EnumSSPs();
                     }
                 }
+            }
+
+            if (isServApp)
+            {
+                SSP.EnumSSPs();
             }
 
             if (issql)
