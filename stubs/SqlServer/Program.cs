@@ -51,13 +51,18 @@ namespace SqlServerStandIn
             Connection.Open();
             Connection.CreateFunction("SERVERPROPERTY", (string property) => Scalar("SELECT " + Quote(property) + " FROM server", null));
             Connection.CreateFunction("DATABASEPROPERTYEX", (string database, string property) => Scalar("SELECT " + Quote(property) + " FROM databases WHERE name = $name", database));
-            Connection.CreateFunction("DB_ID", (string database) => Scalar("SELECT database_id FROM databases WHERE name = $name", database));
-            Connection.CreateFunction("DB_ID", () => Scalar("SELECT database_id FROM databases WHERE name = $name", CurrentDatabase));
+            Connection.CreateFunction("DB_ID", (string database) => DatabaseId(database));
+            Connection.CreateFunction("DB_ID", () => DatabaseId(CurrentDatabase));
             Connection.CreateFunction("DB_NAME", () => CurrentDatabase);
             using (SqliteCommand seed = new SqliteCommand(script, Connection))
             {
                 seed.ExecuteNonQuery();
             }
+        }
+
+        public object DatabaseId(string name)
+        {
+            return Scalar("SELECT database_id FROM databases WHERE name = $name", name);
         }
 
         public object Scalar(string sql, string name)
@@ -99,82 +104,86 @@ namespace SqlServerStandIn
             this.catalog = catalog;
         }
 
+        /// <summary>
+        /// Answers the client's messages until it closes the connection.
+        /// </summary>
         public void Run()
         {
             using (stream)
             {
-                byte type, status;
-                byte[] message;
-                while ((message = Read(out type, out status)) != null)
+                try
                 {
-                    if ((status & 0x18) != 0)
-                    {
-                        database = loginDatabase;   // RESETCONNECTION: the pooled connection starts again
-                    }
-                    MemoryStream reply = new MemoryStream();
-                    BinaryWriter tokens = new BinaryWriter(reply, Encoding.Unicode);
-                    try
-                    {
-                        switch (type)
-                        {
-                            case PreLogin:
-                                // VERSION 10.0.1600, ENCRYPTION 2: encryption not supported, so no TLS follows.
-                                tokens.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 10, 0, 0x06, 0x40, 0, 0, 2 });
-                                break;
-                            case Login7:
-                                Login(message, tokens);
-                                break;
-                            case SqlBatch:
-                                int headers = BitConverter.ToInt32(message, 0);
-                                Execute(Encoding.Unicode.GetString(message, headers, message.Length - headers), new List<SqliteParameter>(), tokens);
-                                break;
-                            case Rpc:
-                                ExecuteSql(message, tokens);
-                                break;
-                            default:
-                                throw new NotSupportedException("TDS message type " + type + " is not supported by the stand-in");
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Error(tokens, ex.Message);
-                    }
-                    Send(reply.ToArray());
+                    Serve();
+                }
+                catch (IOException)
+                {
                 }
             }
         }
 
+        private void Serve()
+        {
+            while (true)
+            {
+                byte type, status;
+                byte[] message = Read(out type, out status);
+                if ((status & 0x18) != 0)
+                {
+                    database = loginDatabase;   // RESETCONNECTION: the pooled connection starts again
+                }
+                MemoryStream reply = new MemoryStream();
+                BinaryWriter tokens = new BinaryWriter(reply, Encoding.Unicode);
+                try
+                {
+                    switch (type)
+                    {
+                        case PreLogin:
+                            // VERSION 10.0.1600, ENCRYPTION 2: encryption not supported, so no TLS follows.
+                            tokens.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 10, 0, 0x06, 0x40, 0, 0, 2 });
+                            break;
+                        case Login7:
+                            Login(message, tokens);
+                            break;
+                        case SqlBatch:
+                            int headers = BitConverter.ToInt32(message, 0);
+                            Execute(Encoding.Unicode.GetString(message, headers, message.Length - headers), new List<SqliteParameter>(), tokens);
+                            break;
+                        case Rpc:
+                            ExecuteSql(message, tokens);
+                            break;
+                        default:
+                            throw new NotSupportedException("TDS message type " + type + " is not supported by the stand-in");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Error(tokens, ex.Message);
+                }
+                Send(reply.ToArray());
+            }
+        }
+
         /// <summary>
-        /// A whole message, its packets joined; null when the client has closed the connection.
+        /// A whole message, its packets joined; EndOfStreamException once the client has closed the connection.
         /// </summary>
         private byte[] Read(out byte type, out byte status)
         {
             MemoryStream message = new MemoryStream();
             byte[] header = new byte[8];
-            type = status = 0;
-            bool first = true;
-            do
+            stream.ReadExactly(header);
+            type = header[0];
+            status = header[1];
+            while (true)
             {
-                try
-                {
-                    stream.ReadExactly(header);
-                }
-                catch (Exception)
-                {
-                    return null;
-                }
-                if (first)
-                {
-                    type = header[0];
-                    status = header[1];
-                    first = false;
-                }
                 byte[] data = new byte[(header[2] << 8 | header[3]) - 8];
                 stream.ReadExactly(data);
                 message.Write(data);
+                if ((header[1] & 1) == 1)
+                {
+                    return message.ToArray();
+                }
+                stream.ReadExactly(header);
             }
-            while ((header[1] & 1) == 0);
-            return message.ToArray();
         }
 
         /// <summary>
@@ -284,7 +293,7 @@ namespace SqlServerStandIn
                 {
                     string name = use.Groups[1].Value;
                     name = name[0] == '"' ? name.Substring(1, name.Length - 2).Replace("\"\"", "\"") : name.Trim('[', ']');
-                    if (catalog.Scalar("SELECT database_id FROM databases WHERE name = $name", name) == null)
+                    if (catalog.DatabaseId(name) == null)
                     {
                         throw new InvalidOperationException("Database '" + name + "' does not exist. Make sure that the name is entered correctly.");
                     }
