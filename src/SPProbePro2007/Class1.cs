@@ -229,6 +229,7 @@ namespace SPTool
                 Console.WriteLine("  Number of site collections in content DB : " + contentDB.CurrentSiteCount);
                 SPSiteCollection siteCollection = contentDB.Sites;
                 foreach (SPSite site in siteCollection)
+                using (site)
                 {
                     GetSiteCollectionDetails(site);
                 }
@@ -291,6 +292,7 @@ namespace SPTool
                 if (web.Count - 1 > 0)
                     Console.WriteLine("     There are " + (web.Count - 1) + " subsite(s) under site collection " + siteCollection.Url);
                 foreach (SPWeb site in web)
+                using (site)
                 {
                     if (site.Name.Length > 0)
                     {
@@ -726,9 +728,9 @@ namespace SPTool
             string[] temp2 = temp[0].Split('=');
             string[] temp3 = temp[1].Split('=');
             string databaseName = temp3[1];
-            string instanceName = temp2[1].Substring(temp2[1].IndexOf('\\') + 1);
+            string instanceName = temp2[1].IndexOf('\\') >= 0 ? temp2[1].Substring(temp2[1].IndexOf('\\') + 1) : string.Empty;
 
-            string hostname = System.Net.Dns.GetHostEntry("localhost").HostName;
+            string hostname = temp2[1].Split('\\')[0];
 
             dbName = databaseName;
             dbName = dbName + "@";

@@ -49,7 +49,7 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPSite
+    public class SPSite : IDisposable
     {
         internal readonly string SecondaryContact;
         internal readonly bool ReadLocked;
@@ -95,13 +95,20 @@ namespace Microsoft.SharePoint
         {
             get { return SPWebCollection.Of<SPWebCollection>(RootWeb.WithSubsites()); }
         }
+
+        /// <summary>
+        /// The stand-in holds no unmanaged resources, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class SPSiteCollection : SPCollection<SPSite>
     {
     }
 
-    public class SPWeb
+    public class SPWeb : IDisposable
     {
         private readonly SPSite site;
         private readonly List<SPWeb> subsites = new List<SPWeb>();
@@ -165,6 +172,13 @@ namespace Microsoft.SharePoint
         internal IEnumerable<SPWeb> WithSubsites()
         {
             return new[] { this }.Concat(subsites.SelectMany(w => w.WithSubsites()));
+        }
+
+        /// <summary>
+        /// The stand-in holds no unmanaged resources, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 
