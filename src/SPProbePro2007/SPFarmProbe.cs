@@ -34,7 +34,7 @@ namespace SPTool
         private static bool isAllFarmAdmins = false;
         private static bool isHelp = false;
         private static string domainUserName = "";
-        private static string isURL = "";
+        private static string webApplicationUrl = "";
         private static int sc_count = 0;
         private static int subsite_count = 0;
         private static int webapp_count = 0;
@@ -130,18 +130,18 @@ namespace SPTool
                 Console.WriteLine(webapp_count + ".Web Application : " + webApp.DisplayName);
                 try
                 {
-                    SPIisSettings iisSettngsUrl = webApp.IisSettings[SPUrlZone.Default];
-                    Console.WriteLine("  Authentication Mode : " + iisSettngsUrl.AuthenticationMode);
+                    SPIisSettings iisSettings = webApp.IisSettings[SPUrlZone.Default];
+                    Console.WriteLine("  Authentication Mode : " + iisSettings.AuthenticationMode);
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine("*Exception occured in getting Authentication Mode " + ex.Message);
                 }
                 Console.WriteLine("  Application Pool Username : " + webApp.ApplicationPool.Username);
-                SPContentDatabaseCollection contenDB = webApp.ContentDatabases;
-                Console.WriteLine("  Number of Content Databases in Web Application : " + contenDB.Count);
+                SPContentDatabaseCollection contentDatabases = webApp.ContentDatabases;
+                Console.WriteLine("  Number of Content Databases in Web Application : " + contentDatabases.Count);
                 int count = 1;
-                foreach (SPContentDatabase cdb in contenDB)
+                foreach (SPContentDatabase cdb in contentDatabases)
                 {
                     Console.WriteLine("");
                     GetContentDatabaseDetails(cdb, count);
@@ -288,10 +288,10 @@ namespace SPTool
                 }
 
                 subsite_count = 0;
-                SPWebCollection web = siteCollection.AllWebs;
-                if (web.Count - 1 > 0)
-                    Console.WriteLine("     There are " + (web.Count - 1) + " subsite(s) under site collection " + siteCollection.Url);
-                foreach (SPWeb site in web)
+                SPWebCollection allWebs = siteCollection.AllWebs;
+                if (allWebs.Count - 1 > 0)
+                    Console.WriteLine("     There are " + (allWebs.Count - 1) + " subsite(s) under site collection " + siteCollection.Url);
+                foreach (SPWeb site in allWebs)
                 using (site)
                 {
                     if (site.Name.Length > 0)
@@ -416,20 +416,20 @@ namespace SPTool
                         {
                             Console.WriteLine(spaceOffset + "  *Exception Occured in Getting Author" + ex.Message);
                         }
-                        string isWSA = "";
+                        string writeSecurity = "";
                         if ((splist.WriteSecurity) == 1)
                         {
-                            isWSA = "All users can modify all items";
+                            writeSecurity = "All users can modify all items";
                         }
                         if ((splist.WriteSecurity) == 2)
                         {
-                            isWSA = "Users can modify only items that they create";
+                            writeSecurity = "Users can modify only items that they create";
                         }
                         if ((splist.WriteSecurity) == 4)
                         {
-                            isWSA = "Users cannot modify any list item";
+                            writeSecurity = "Users cannot modify any list item";
                         }
-                        Console.WriteLine(spaceOffset + "     Write Security : " + isWSA);
+                        Console.WriteLine(spaceOffset + "     Write Security : " + writeSecurity);
                         Console.WriteLine(spaceOffset + "     Is List Versioned : " + splist.EnableVersioning);
                         Console.WriteLine(spaceOffset + "     Has Unique Role Assignments Set : " + splist.HasUniqueRoleAssignments);  // To display role assignments on the lists.
                         Console.WriteLine(spaceOffset + "     Effective Base Permissions for current User : " + splist.EffectiveBasePermissions); // shows what permission is granted to the user on that current list.
@@ -528,11 +528,11 @@ namespace SPTool
             try
             {
                 web = folder.ParentWeb;
-                SPListItemCollection im = web.Lists[folder.ParentListId].GetItems(query);
+                SPListItemCollection items = web.Lists[folder.ParentListId].GetItems(query);
 
-                for (int i = 0; i < im.Count; i++)
+                for (int i = 0; i < items.Count; i++)
                 {
-                    SPListItem item = im[i];
+                    SPListItem item = items[i];
                     if (item.Folder != null)
                     {
                         Console.WriteLine(formatString + "Folder Name : " + item.Folder.Url);
@@ -617,7 +617,7 @@ namespace SPTool
             {
                 SPFarm farm = SPFarm.Local;
                 SPWebService webService = farm.Services.GetValue<SPWebService>("");
-                if (isURL == "")
+                if (webApplicationUrl == "")
                 {
                     foreach (SPWebApplication webApp in webService.WebApplications)
                     {
@@ -628,7 +628,7 @@ namespace SPTool
                 {
                     try
                     {
-                        Uri uri = new Uri(isURL);
+                        Uri uri = new Uri(webApplicationUrl);
                         SPWebApplication webApp = SPWebApplication.Lookup(uri);
                         GetWebApplicationDetails(webApp);
                         uri = null;
@@ -651,7 +651,7 @@ namespace SPTool
         ///     Returns a string with ConfigDBName@SQLServer@SQLInstanceName
         ///     Also checks if the passed in user is a farm admin. 
         /// </summary>
-        public static string GetConfigWizardData(string userAccoutToBeVerified, out bool isFarmAdmin, out int status)
+        public static string GetConfigWizardData(string userAccountToBeVerified, out bool isFarmAdmin, out int status)
         {
             isFarmAdmin = false;
             string dbName = string.Empty;
@@ -659,7 +659,7 @@ namespace SPTool
 
             try
             {
-                isFarmAdmin = IsFarmAdmin(userAccoutToBeVerified, false);
+                isFarmAdmin = IsFarmAdmin(userAccountToBeVerified, false);
                 dbName = GetConfigDBName();
             }
             catch (Exception ex)
@@ -724,13 +724,13 @@ namespace SPTool
             baseKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Shared Tools\\Web Server Extensions\\12.0\\Secure\\ConfigDB";
             dsnValue = (string)Registry.GetValue(baseKey, dsn, null);
 
-            string[] temp = dsnValue.Split(';');
-            string[] temp2 = temp[0].Split('=');
-            string[] temp3 = temp[1].Split('=');
-            string databaseName = temp3[1];
-            string instanceName = temp2[1].IndexOf('\\') >= 0 ? temp2[1].Substring(temp2[1].IndexOf('\\') + 1) : string.Empty;
+            string[] dsnSettings = dsnValue.Split(';');
+            string[] serverSetting = dsnSettings[0].Split('=');
+            string[] databaseSetting = dsnSettings[1].Split('=');
+            string databaseName = databaseSetting[1];
+            string instanceName = serverSetting[1].IndexOf('\\') >= 0 ? serverSetting[1].Substring(serverSetting[1].IndexOf('\\') + 1) : string.Empty;
 
-            string hostname = temp2[1].Split('\\')[0];
+            string hostname = serverSetting[1].Split('\\')[0];
 
             dbName = databaseName;
             dbName = dbName + "@";
@@ -813,7 +813,7 @@ namespace SPTool
                     {
                         if (args[i + 1] != "")
                         {
-                            isURL = args[i + 1];
+                            webApplicationUrl = args[i + 1];
                         }
                     }
                     catch (IndexOutOfRangeException exIndex)
@@ -956,17 +956,17 @@ namespace SPTool
             {
                 SPFarm farm = SPFarm.Local;
                 SPWebService webService = farm.Services.GetValue<SPWebService>("");
-                int a = 1;
+                int count = 1;
                 List<SPContentDatabase> listContentDB = new List<SPContentDatabase>();
                 Console.WriteLine("Available content databases in the farm. \n");
                 foreach (SPWebApplication webApp in webService.WebApplications)
                 {
-                    SPContentDatabaseCollection contenDB = webApp.ContentDatabases;
-                    foreach (SPContentDatabase cdb in contenDB)
+                    SPContentDatabaseCollection contentDatabases = webApp.ContentDatabases;
+                    foreach (SPContentDatabase cdb in contentDatabases)
                     {
-                        Console.WriteLine(" " + a + ".  " + cdb.Name);
+                        Console.WriteLine(" " + count + ".  " + cdb.Name);
                         listContentDB.Add(cdb);
-                        a++;
+                        count++;
                     }
                 }
                 string choice;

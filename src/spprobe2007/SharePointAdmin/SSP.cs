@@ -45,9 +45,9 @@ namespace SharePointAdmin
                         Console.WriteLine("\nApplications served by  SSP : " + sspName + "");
                         Console.WriteLine("");
                         int i = 1;
-                        foreach (object webApplicationName in webApplications as System.Collections.IEnumerable)
+                        foreach (object webApplication in webApplications as System.Collections.IEnumerable)
                         {
-                            Console.WriteLine("  " + i++ + ". Web Application Name - " + webApplicationName.GetType().GetProperty("Name").GetValue(webApplicationName, null));
+                            Console.WriteLine("  " + i++ + ". Web Application Name - " + webApplication.GetType().GetProperty("Name").GetValue(webApplication, null));
                         }
                         Console.WriteLine("_______________________________________________________________________________________________________\n");
                     }
@@ -66,14 +66,14 @@ namespace SharePointAdmin
             {
                 Console.WriteLine("\nSPServiceInstance Details. \n");
                 //Get the search service 
-                SPSearchService enterpriseSearchService = null;
-                enterpriseSearchService = SPFarm.Local.Services.GetValue<SPSearchService>("SPSearch");
+                SPSearchService searchService = null;
+                searchService = SPFarm.Local.Services.GetValue<SPSearchService>("SPSearch");
                 string serviceName = string.Empty;
                 SPSearchServiceInstance querySvcInstance = null;
-                if (null != enterpriseSearchService)
+                if (null != searchService)
                 {
                     int counter = 1;
-                    foreach (SPServiceInstance svcinstance in enterpriseSearchService.Instances)
+                    foreach (SPServiceInstance svcinstance in searchService.Instances)
                     {
                         Console.WriteLine("SPServiceInstance " + counter + " : " + svcinstance.TypeName + "  Status : " + svcinstance.Status);
                         if (svcinstance is SPSearchServiceInstance && svcinstance.Status == SPObjectStatus.Online)
@@ -330,10 +330,10 @@ namespace SharePointAdmin
                     sqlConnection.Open();
                     SqlCommand sqlComm = new SqlCommand();
                     sqlComm.Connection = sqlConnection;
-                    string param = "\"";
-                    param += (contentDBname ?? string.Empty).Replace("\"", "\"\"");
-                    param += "\"";
-                    sqlComm.CommandText = "use " + param;
+                    string quotedName = "\"";
+                    quotedName += (contentDBname ?? string.Empty).Replace("\"", "\"\"");
+                    quotedName += "\"";
+                    sqlComm.CommandText = "use " + quotedName;
                     sqlComm.CommandText += " SELECT fg.name AS [File_Group_Name] FROM sys.database_files sdf INNER JOIN sys.filegroups fg ON sdf.data_space_id=fg.data_space_id";
                     SqlDataAdapter da = new SqlDataAdapter(sqlComm);
                     DataSet tds = new DataSet();
@@ -425,10 +425,10 @@ namespace SharePointAdmin
                     SqlCommand sqlComm = new SqlCommand();
                     sqlComm.Connection = sqlConnection;
 
-                    string param = "\"";
-                    param += (contentDBname ?? string.Empty).Replace("\"", "\"\"");
-                    param += "\"";
-                    sqlComm.CommandText = "use " + param;
+                    string quotedName = "\"";
+                    quotedName += (contentDBname ?? string.Empty).Replace("\"", "\"\"");
+                    quotedName += "\"";
+                    sqlComm.CommandText = "use " + quotedName;
                     sqlComm.CommandText += " SELECT COUNT(*) FROM sys.partitions WHERE data_compression > 0";
                     SqlDataAdapter da = new SqlDataAdapter(sqlComm);
                     DataSet tds = new DataSet();
@@ -465,16 +465,16 @@ namespace SharePointAdmin
         /// </summary>
         public static int FormatSpace(DataRowCollection row, int col)
         {
-            int tmp = 0;
+            int longest = 0;
             for (int j = 0; j < row.Count; j++)
             {
-                string sz = row[j][col].ToString();
-                if (tmp < sz.Length)
+                string value = row[j][col].ToString();
+                if (longest < value.Length)
                 {
-                    tmp = sz.Length;
+                    longest = value.Length;
                 }
             }
-            return tmp;
+            return longest;
         }
 
         /// <summary>
@@ -512,10 +512,10 @@ namespace SharePointAdmin
                                     {
                                         string name = tds.Tables[i].Columns[k].Caption;
                                         string value = tds.Tables[i].Rows[j][k].ToString();
-                                        int tmp = FormatSpace(tds.Tables[i].Rows, k);
-                                        if (tmp >= name.Length)
+                                        int width = FormatSpace(tds.Tables[i].Rows, k);
+                                        if (width >= name.Length)
                                         {
-                                            sWriter.Write(name.PadRight(tmp + 3));
+                                            sWriter.Write(name.PadRight(width + 3));
                                         }
                                         else
                                         {
@@ -529,10 +529,10 @@ namespace SharePointAdmin
                                 {
                                     string name = tds.Tables[i].Columns[k].Caption;
                                     string value = tds.Tables[i].Rows[j][k].ToString();
-                                    int tmp = FormatSpace(tds.Tables[i].Rows, k);
-                                    if (tmp >= name.Length)
+                                    int width = FormatSpace(tds.Tables[i].Rows, k);
+                                    if (width >= name.Length)
                                     {
-                                        sWriter.Write(value.PadRight(tmp + 3));
+                                        sWriter.Write(value.PadRight(width + 3));
                                     }
                                     else
                                     {
