@@ -102,7 +102,7 @@ namespace SPTool
             {
                 if ((service.Status).ToString() == "Online")
                 {
-                    if ((service.TypeName.ToString()) == "Central Administration")
+                    if (service.TypeName == "Central Administration")
                     {
                         status = true;
                         break;

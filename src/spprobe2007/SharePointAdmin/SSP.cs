@@ -114,7 +114,7 @@ namespace SharePointAdmin
                     SqlCommand sqlComm = new SqlCommand();
                     sqlComm.Connection = sqlConnection;
                     sqlComm.CommandText = "exec sp_helpdb @dbname";
-                    sqlComm.Parameters.AddWithValue("@dbname", (object)contentDBname ?? string.Empty);
+                    sqlComm.Parameters.AddWithValue("@dbname", contentDBname ?? string.Empty);
                     SqlDataAdapter da = new SqlDataAdapter(sqlComm);
                     DataSet tds = new DataSet();
 
@@ -154,7 +154,7 @@ namespace SharePointAdmin
                     SqlCommand sqlComm = new SqlCommand();
                     sqlComm.Connection = sqlConnection;
                     sqlComm.CommandText = "SELECT physical_name  FROM sys.master_files where name = @dbname";
-                    sqlComm.Parameters.AddWithValue("@dbname", (object)contentDBname ?? string.Empty);
+                    sqlComm.Parameters.AddWithValue("@dbname", contentDBname ?? string.Empty);
                     SqlDataAdapter da = new SqlDataAdapter(sqlComm);
                     DataSet tds = new DataSet();
 
@@ -193,7 +193,7 @@ namespace SharePointAdmin
                     SqlCommand sqlComm = new SqlCommand();
                     sqlComm.Connection = sqlConnection;
                     sqlComm.CommandText = "exec sp_helpdb @dbname";
-                    sqlComm.Parameters.AddWithValue("@dbname", (object)contentDBname ?? string.Empty);
+                    sqlComm.Parameters.AddWithValue("@dbname", contentDBname ?? string.Empty);
                     SqlDataAdapter da = new SqlDataAdapter(sqlComm);
                     DataSet tds = new DataSet();
 
@@ -232,7 +232,7 @@ namespace SharePointAdmin
                     sqlConnection.Open();
                     SqlCommand sqlComm = new SqlCommand();
                     sqlComm.Connection = sqlConnection;
-                    sqlComm.Parameters.AddWithValue("@dbname", (object)contentDBname ?? string.Empty);
+                    sqlComm.Parameters.AddWithValue("@dbname", contentDBname ?? string.Empty);
                     if (property == "Recovery")
                     {
                         sqlComm.CommandText = "SELECT DATABASEPROPERTYEX(name, 'Recovery') FROM   master.dbo.sysdatabases where name = @dbname";
@@ -375,7 +375,7 @@ namespace SharePointAdmin
                     sqlComm.Connection = sqlConnection;
 
                     sqlComm.CommandText = "SELECT encryption_state FROM sys.dm_database_encryption_keys WHERE database_id = (SELECT DB_ID(@dbname)) AND encryption_state > 1";
-                    sqlComm.Parameters.AddWithValue("@dbname", (object)contentDBname ?? string.Empty);
+                    sqlComm.Parameters.AddWithValue("@dbname", contentDBname ?? string.Empty);
                     SqlDataAdapter da = new SqlDataAdapter(sqlComm);
                     DataSet tds = new DataSet();
 
