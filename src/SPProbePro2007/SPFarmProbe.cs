@@ -631,7 +631,6 @@ namespace SPTool
                         Uri uri = new Uri(webApplicationUrl);
                         SPWebApplication webApp = SPWebApplication.Lookup(uri);
                         GetWebApplicationDetails(webApp);
-                        uri = null;
                     }
                     catch (Exception ex)
                     {
@@ -714,15 +713,8 @@ namespace SPTool
         public static string GetConfigDBName()
         {
             // registry key base 
-            string baseKey = string.Empty;
-            // Concatenated db name with SQL Server and Instance Name
-            string dbName = string.Empty;
-
-            string dsn = "dsn";
-            string dsnValue = string.Empty;
-
-            baseKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Shared Tools\\Web Server Extensions\\12.0\\Secure\\ConfigDB";
-            dsnValue = (string)Registry.GetValue(baseKey, dsn, null);
+            string baseKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Shared Tools\\Web Server Extensions\\12.0\\Secure\\ConfigDB";
+            string dsnValue = (string)Registry.GetValue(baseKey, "dsn", null);
 
             string[] dsnSettings = dsnValue.Split(';');
             string[] serverSetting = dsnSettings[0].Split('=');
@@ -732,13 +724,8 @@ namespace SPTool
 
             string hostname = serverSetting[1].Split('\\')[0];
 
-            dbName = databaseName;
-            dbName = dbName + "@";
-            dbName = dbName + hostname;
-            dbName = dbName + "@";
-            dbName = dbName + instanceName;
-
-            return dbName;
+            // Concatenated db name with SQL Server and Instance Name
+            return databaseName + "@" + hostname + "@" + instanceName;
         }
 		#endregion
 
@@ -969,9 +956,8 @@ namespace SPTool
                         count++;
                     }
                 }
-                string choice;
                 Console.Write("\nSelect the content DB to Query : ");
-                choice = Console.ReadLine();
+                string choice = Console.ReadLine();
                 int result = 0;
                 if (int.TryParse(choice, out result))
                 {
@@ -992,7 +978,6 @@ namespace SPTool
                 {
                     Console.WriteLine("Invalid Input enter integer choice. Re run the tool and select appropriate content DB.");
                 }
-                listContentDB = null;
             }
             #endregion
             return 0;

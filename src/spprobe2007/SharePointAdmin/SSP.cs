@@ -66,8 +66,7 @@ namespace SharePointAdmin
             {
                 Console.WriteLine("\nSPServiceInstance Details. \n");
                 //Get the search service 
-                SPSearchService searchService = null;
-                searchService = SPFarm.Local.Services.GetValue<SPSearchService>("SPSearch");
+                SPSearchService searchService = SPFarm.Local.Services.GetValue<SPSearchService>("SPSearch");
                 string serviceName = string.Empty;
                 SPSearchServiceInstance querySvcInstance = null;
                 if (null != searchService)
@@ -511,7 +510,6 @@ namespace SharePointAdmin
                                     for (int k = 0; k < tds.Tables[i].Columns.Count; k++)
                                     {
                                         string name = tds.Tables[i].Columns[k].Caption;
-                                        string value = tds.Tables[i].Rows[j][k].ToString();
                                         int width = FormatSpace(tds.Tables[i].Rows, k);
                                         if (width >= name.Length)
                                         {
